@@ -1,0 +1,8 @@
+namespace EsnafKasa.Models
+{
+    public enum CashMovementType
+    {
+        In = 0,
+        Out = 1
+    }
+}
