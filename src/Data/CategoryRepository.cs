@@ -101,7 +101,7 @@ ORDER BY c.sort_order, c.name COLLATE NOCASE;";
         }
 
         // Kategoriyi sil; içindeki ürünler moveToCategory yoksa '—' (NULL) olur.
-        public bool Delete(long id, string moveToCategory)
+        public bool Delete(long id, string moveToCategory = null)
         {
             using (var con = Database.GetConnection())
             {

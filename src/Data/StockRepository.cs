@@ -43,7 +43,7 @@ namespace EsnafKasa.Data
         }
 
         /// <summary>Sayim: stok mutlak bir degere ayarlanir (fark hesaplanir, movement olarak kaydedilir).</summary>
-        public void SetStock(long productId, decimal newStock, string note)
+        public void SetStock(long productId, decimal newStock, string note = null)
         {
             using (var con = Database.GetConnection())
             {
@@ -168,6 +168,7 @@ ORDER BY m.created_at DESC LIMIT 500;";
                 case StockMovementType.Sale: return "Satis";
                 case StockMovementType.Adjustment: return "Sayim/Duzeltme";
                 case StockMovementType.Waste: return "Fire";
+                case StockMovementType.ReturnToStock: return "Iade/Iptal Girisi";
                 default: return "?";
             }
         }

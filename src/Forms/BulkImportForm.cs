@@ -311,7 +311,7 @@ namespace EsnafKasa.Forms
         private void DoImport()
         {
             if (_rows == null || _rows.Count == 0) { SetStatus("Önce bir CSV seçin.", true); return; }
-            var existing = _repo.All(activeOnly: false);
+            var existing = _repo.All(onlyActive: false);
             int added = 0, updated = 0, skipped = 0;
             var errors = new List<string>();
 

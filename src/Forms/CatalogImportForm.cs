@@ -384,7 +384,7 @@ namespace EsnafKasa.Forms
                 }
 
                 // Gercek katalog aktarimi: mevcut urunleri yukle ve eslestir.
-                var existing = _repo.All(includeInactive: false);
+                var existing = _repo.All(onlyActive: true);
                 int added2 = 0, updated = 0, failed2 = 0;
                 var errors2 = new List<string>();
 
@@ -478,8 +478,8 @@ namespace EsnafKasa.Forms
             string u = (op.Unit ?? "").Trim();
             UnitType ut = (u.Equals("kg", StringComparison.OrdinalIgnoreCase) ||
                            u.Equals("kgm", StringComparison.OrdinalIgnoreCase))
-                ? UnitType.Kg
-                : UnitType.Adet;
+                ? UnitType.Weight
+                : UnitType.Piece;
             return new Product
             {
                 Barcode = string.IsNullOrWhiteSpace(op.Barcode) ? null : op.Barcode.Trim(),

@@ -120,7 +120,7 @@ namespace EsnafKasa.Forms
 
         private void Reload()
         {
-            var list = _products.All(includeInactive: true);
+            var list = _products.All(onlyActive: false);
             _gridProducts.DataSource = null;
             _gridProducts.DataSource = list.ConvertAll(p => new
             {

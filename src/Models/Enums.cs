@@ -28,12 +28,14 @@ namespace EsnafKasa.Models
     /// <summary>
     /// Stok hareketi tipi:
     /// Purchase = Alım (girdi) - Sale = Satış (çıktı) - Adjustment = Düzeltme - Waste = Fire/Zayi
+    /// ReturnToStock = İade / iptal ile stoğa geri giriş
     /// </summary>
     public enum StockMovementType
     {
         Purchase = 0,
         Sale = 1,
         Adjustment = 2,
-        Waste = 3
+        Waste = 3,
+        ReturnToStock = 4
     }
 }

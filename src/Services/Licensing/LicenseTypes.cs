@@ -1,6 +1,6 @@
 namespace EsnafKasa.Services.Licensing
 {
-    public enum TrialState
+    public enum TrialStatus
     {
         Active,
         Expired
