@@ -15,15 +15,12 @@ namespace EsnafKasa.Tests
     [Collection("db")]
     public class ProductFormTests : IDisposable
     {
-        private readonly string _db = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        private readonly string _db = TestDb.Fresh();   // yeni DB (6 örnek ürün), oturum boş
         private readonly ProductRepository _products = new ProductRepository();
-
-        public ProductFormTests() => Database.Initialize(_db);
 
         public void Dispose()
         {
-            foreach (var f in new[] { _db, _db + "-wal", _db + "-shm" })
-                try { File.Delete(f); } catch { }
+            try { Directory.Delete(Path.GetDirectoryName(_db), true); } catch { }
         }
 
         [Fact]
