@@ -622,14 +622,14 @@ namespace EsnafKasa.Forms
         private int AskValue(string title, string prompt, decimal initial, out decimal value, params string[] buttons)
         {
             value = 0m;
-            using (var f = new Form { Text = title, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(460, 250), BackColor = Theme.LightBg, ForeColor = Theme.LightText, Font = new Font("Segoe UI", 12F) })
+            using (var f = new Form { Text = title, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(500, 250), BackColor = Theme.LightBg, ForeColor = Theme.LightText, Font = new Font("Segoe UI", 12F) })
             {
                 Theme.MakeBorderlessDialog(f);
                 Theme.AddTitleStrip(f, title.ToUpper(new CultureInfo("tr-TR")));
-                var lbl = new Label { Text = prompt, Location = new Point(20, 64), Size = new Size(420, 50), TextAlign = ContentAlignment.MiddleLeft };
-                var txt = new TextBox { Location = new Point(20, 118), Width = 420, Font = new Font("Segoe UI", 20F), TextAlign = HorizontalAlignment.Right, Text = initial > 0 ? Helpers.Qty(initial) : "" };
+                var lbl = new Label { Text = prompt, Location = new Point(20, 64), Size = new Size(460, 50), TextAlign = ContentAlignment.MiddleLeft };
+                var txt = new TextBox { Location = new Point(20, 118), Width = 460, Font = new Font("Segoe UI", 20F), TextAlign = HorizontalAlignment.Right, Text = initial > 0 ? Helpers.Qty(initial) : "" };
                 TouchKeyboard.Attach(txt, TouchKeyMode.Numeric);
-                var bar = new FlowLayoutPanel { Location = new Point(20, 182), Size = new Size(420, 56), FlowDirection = FlowDirection.RightToLeft };
+                var bar = new FlowLayoutPanel { Location = new Point(20, 182), Size = new Size(460, 56), FlowDirection = FlowDirection.RightToLeft };
                 int chosen = -1;
                 for (int i = 0; i < buttons.Length; i++)
                 {

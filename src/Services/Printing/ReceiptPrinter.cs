@@ -75,16 +75,25 @@ namespace EsnafKasa.Services.Printing
         private static int Render(PrintPageEventArgs e, Sale sale, string cashier, int startItem)
         {
             Graphics g = e.Graphics;
-            float w = e.MarginBounds.Width, x = e.MarginBounds.Left, y = e.MarginBounds.Top;
-            float bottom = e.MarginBounds.Bottom - 8;
+            RectangleF mb = e.MarginBounds;
+            // Mono (libgdiplus) yazıcı yüzeyinde metni punto biriminde konumlar; çizgiler de aynı birime alınır.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                g.PageUnit = GraphicsUnit.Point;
+                mb = new RectangleF(mb.X * 0.72f, mb.Y * 0.72f, mb.Width * 0.72f, mb.Height * 0.72f);
+            }
+            float w = mb.Width, x = mb.Left, y = mb.Top;
+            float bottom = mb.Bottom - 8;
             using (Font fTitle = new Font("Segoe UI", 11f, FontStyle.Bold))
             using (Font fSmall = new Font("Segoe UI", 8.5f))
             using (Font fBold = new Font("Segoe UI", 8.5f, FontStyle.Bold))
             using (Font fTotal = new Font("Segoe UI", 12f, FontStyle.Bold))
             using (Font fTiny = new Font("Segoe UI", 7.5f))
             using (SolidBrush br = new SolidBrush(Color.Black))
-            using (StringFormat cen = new StringFormat { Alignment = StringAlignment.Center })
-            using (StringFormat far = new StringFormat { Alignment = StringAlignment.Far })
+            // NoClip: Mono'nun yazıcı yüzeyi görünür alanı 0 bildirir; kırpma açıkken kutulu metin hiç basılmaz.
+            using (StringFormat left = new StringFormat(StringFormatFlags.NoClip))
+            using (StringFormat cen = new StringFormat(StringFormatFlags.NoClip) { Alignment = StringAlignment.Center })
+            using (StringFormat far = new StringFormat(StringFormatFlags.NoClip) { Alignment = StringAlignment.Far })
             {
                 Action<float> rule = yy =>
                 {
@@ -109,13 +118,13 @@ namespace EsnafKasa.Services.Printing
                 {
                     if (y > bottom - 60) { e.HasMorePages = true; return i; }
                     SaleItem it = sale.Items[i];
-                    g.DrawString(it.Name ?? "", fBold, br, new RectangleF(x, y, w, 13), new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap });
+                    g.DrawString(it.Name ?? "", fBold, br, new RectangleF(x, y, w, 13), new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip });
                     y += 13;
                     string line = (it.UnitType == UnitType.Weight
                         ? it.Quantity.ToString("0.000") + " kg"
                         : Helpers.Qty(it.Quantity) + " ad") + " x " + Helpers.Money(it.UnitPrice)
                         + (it.LineDiscount > 0 ? "  (-" + Helpers.Money(it.LineDiscount) + ")" : "");
-                    g.DrawString(line, fSmall, br, new RectangleF(x + 6, y, w - 6, 13));
+                    g.DrawString(line, fSmall, br, new RectangleF(x + 6, y, w - 6, 13), left);
                     g.DrawString(Helpers.Money(it.LineTotal), fSmall, br, new RectangleF(x, y, w, 13), far);
                     y += 15;
                 }
@@ -123,14 +132,14 @@ namespace EsnafKasa.Services.Printing
                 y += 2; rule(y); y += 6;
                 if (sale.Discount > 0)
                 {
-                    g.DrawString("Ara Toplam", fSmall, br, new RectangleF(x, y, w * 0.6f, 13));
+                    g.DrawString("Ara Toplam", fSmall, br, new RectangleF(x, y, w * 0.6f, 13), left);
                     g.DrawString(Helpers.Money(sale.Total + sale.Discount), fSmall, br, new RectangleF(x, y, w, 13), far); y += 14;
-                    g.DrawString("İskonto", fSmall, br, new RectangleF(x, y, w * 0.6f, 13));
+                    g.DrawString("İskonto", fSmall, br, new RectangleF(x, y, w * 0.6f, 13), left);
                     g.DrawString("-" + Helpers.Money(sale.Discount), fSmall, br, new RectangleF(x, y, w, 13), far); y += 14;
                 }
-                g.DrawString("KDV (dâhil)", fSmall, br, new RectangleF(x, y, w * 0.6f, 13));
+                g.DrawString("KDV (dâhil)", fSmall, br, new RectangleF(x, y, w * 0.6f, 13), left);
                 g.DrawString(Helpers.Money(sale.TaxTotal), fSmall, br, new RectangleF(x, y, w, 13), far); y += 16;
-                g.DrawString("TOPLAM", fTotal, br, new RectangleF(x, y, w * 0.5f, 20));
+                g.DrawString("TOPLAM", fTotal, br, new RectangleF(x, y, w * 0.5f, 20), left);
                 g.DrawString(Helpers.Money(sale.Total), fTotal, br, new RectangleF(x, y, w, 20), far); y += 24;
 
                 string pay = sale.PaymentType == PaymentType.Cash ? "Nakit"
@@ -138,9 +147,9 @@ namespace EsnafKasa.Services.Printing
                     : sale.PaymentType == PaymentType.Split ? "Parçalı"
                     : sale.PaymentType == PaymentType.Account ? "Veresiye"
                     : "Ödeme";
-                g.DrawString("Ödeme: " + pay, fSmall, br, new RectangleF(x, y, w, 13)); y += 14;
+                g.DrawString("Ödeme: " + pay, fSmall, br, new RectangleF(x, y, w, 13), left); y += 14;
                 if (sale.PaymentType == PaymentType.Cash && sale.CashReceived > 0)
-                { g.DrawString("Alınan: " + Helpers.Money(sale.CashReceived) + "   Para Üstü: " + Helpers.Money(sale.CashChange), fSmall, br, new RectangleF(x, y, w, 13)); y += 14; }
+                { g.DrawString("Alınan: " + Helpers.Money(sale.CashReceived) + "   Para Üstü: " + Helpers.Money(sale.CashChange), fSmall, br, new RectangleF(x, y, w, 13), left); y += 14; }
 
                 y += 4; rule(y); y += 6;
                 g.DrawString("BİLGİ FİŞİDİR — MALİ DEĞERİ YOKTUR", fBold, br, new RectangleF(x, y, w, 14), cen); y += 15;
