@@ -191,7 +191,7 @@ namespace EsnafKasa.Forms
             _menu = new ContextMenuStrip { Font = new Font("Segoe UI", 14F), BackColor = Theme.DarkPanel, ForeColor = Theme.TextPrimary, ShowImageMargin = false };
             ToolStripMenuItem Item(string text, Action a)
             {
-                var mi = new ToolStripMenuItem(text) { AutoSize = false, Height = 46, Width = 260, ForeColor = Theme.TextPrimary };
+                var mi = new ToolStripMenuItem(text) { Padding = new Padding(8, 10, 40, 10), ForeColor = Theme.TextPrimary };
                 mi.Click += (s, e) => { a(); _txtCode.Focus(); };
                 _menu.Items.Add(mi);
                 return mi;
