@@ -216,6 +216,7 @@ PRAGMA user_version = 2;";
             Sell(PaymentType.Cash, sid, Line(ekmek, 2));
             Sell(PaymentType.Card, sid, Line(ekmek, 1));
             Sell(PaymentType.Account, sid, Line(ekmek, 3));
+            Sell(PaymentType.Split, sid, Line(ekmek, 2));                      // nakit kısmı 0: tamamı kart
             Assert.Equal(20m, new ReportRepository().SummaryForShift(sid).Cash);
 
             shifts.Close(sid, 1, 115m, 120m, -5m);
@@ -223,7 +224,7 @@ PRAGMA user_version = 2;";
             Assert.Null(shifts.GetOpen(1));
             var s = shifts.ListRecent().Single(x => x.Id == sid);
             Assert.False(s.IsOpen);
-            Assert.Equal(new[] { 60m, 20m, 10m, 30m, -5m }, new[] { s.TotalSales, s.CashSales, s.CardSales, s.CreditSales, s.Diff.Value });
+            Assert.Equal(new[] { 80m, 20m, 30m, 20m, 30m, -5m }, new[] { s.TotalSales, s.CashSales, s.CardSales, s.SplitSales, s.CreditSales, s.Diff.Value });
         }
 
         [Fact]

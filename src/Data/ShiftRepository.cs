@@ -73,7 +73,7 @@ SELECT last_insert_rowid();";
 SELECT COALESCE(SUM(total),0),
        COALESCE(SUM(CASE WHEN payment_type IN (2,4) THEN 0 ELSE (cash_received - cash_change) END),0),
        COALESCE(SUM(CASE WHEN payment_type IN (2,4) THEN 0 ELSE (total - (cash_received - cash_change)) END),0),
-       COALESCE(SUM(CASE WHEN payment_type=2 THEN total ELSE 0 END),0),
+       COALESCE(SUM(CASE WHEN payment_type=3 THEN total ELSE 0 END),0),
        COALESCE(SUM(CASE WHEN payment_type=4 THEN total ELSE 0 END),0),
        COALESCE(SUM(discount),0)
 FROM sales WHERE shift_id=@sid AND is_voided=0;";
