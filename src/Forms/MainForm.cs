@@ -172,7 +172,7 @@ namespace EsnafKasa.Forms
             var b = MakeButton(text, c, Color.White, icon);
             b.Dock = DockStyle.Fill;
             b.Font = new Font("Segoe UI", 15F, FontStyle.Bold);
-            b.Click += (s, e) => Pay(type);
+            b.Click += (s, e) => { Pay(type); _txtCode.Focus(); };
             t.Controls.Add(b, col, row);
         }
 

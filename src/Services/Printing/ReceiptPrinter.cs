@@ -36,7 +36,8 @@ namespace EsnafKasa.Services.Printing
                 int itemIndex = 0;
                 using (PrintDocument pd = new PrintDocument())
                 {
-                    pd.PrinterSettings.PrinterName = printer;
+                    // Mono bilinmeyen yazıcı adında atar; adı yine de alır, IsValid aşağıda yakalar.
+                    try { pd.PrinterSettings.PrinterName = printer; } catch (NullReferenceException) { }
                     if (!pd.PrinterSettings.IsValid) return "Yazıcı bulunamadı: " + printer;
                     pd.DocumentName = "Fiş " + sale.SaleNo;
                     pd.DefaultPageSettings.Margins = new Margins(4, 4, 8, 8);
