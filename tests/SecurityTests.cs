@@ -72,6 +72,18 @@ namespace EsnafKasa.Tests
             Assert.Equal(TrialStatus.Expired, TrialManager.Check(out left));
             AppSettings.Set("trial_start", "bozuk");
             Assert.Equal(0, TrialManager.DaysLeft());
+
+            // trial_start silinince yeni deneme başlamaz: başlangıç, veritabanının ilk çalıştırması (users.created_at).
+            string firstRun = DateTime.Now.AddDays(-40).ToString(Database.DateFormat, CultureInfo.InvariantCulture);
+            using (var con = Database.GetConnection())
+            {
+                con.Open();
+                var cmd = con.CreateCommand();
+                cmd.CommandText = "UPDATE users SET created_at='" + firstRun + "'; DELETE FROM settings WHERE key='trial_start';";
+                cmd.ExecuteNonQuery();
+            }
+            Assert.Equal(TrialStatus.Expired, TrialManager.Check(out left));
+            Assert.Equal(firstRun, AppSettings.Get("trial_start", ""));
         }
 
         [Fact]
