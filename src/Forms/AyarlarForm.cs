@@ -451,7 +451,6 @@ namespace EsnafKasa.Forms
 
         private bool Changed(params string[] keys)
         {
-            if (keys.Length == 0 && (_txtPin1.Text.Length > 0 || _txtPin2.Text.Length > 0)) return true;
             foreach (var kv in CollectSettings())
             {
                 if (keys.Length > 0 && Array.IndexOf(keys, kv.Key) < 0) continue;
@@ -477,18 +476,6 @@ namespace EsnafKasa.Forms
             if (ThemedBox.Show(this, "Bu işlem kayıtlı ayarları kullanır. Değişiklikler şimdi kaydedilsin mi?", "Ayarlar",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return true;
             return TrySave();
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            base.OnFormClosing(e);
-            if (e.Cancel || DialogResult == DialogResult.OK) return;
-            if (e.CloseReason != CloseReason.UserClosing && e.CloseReason != CloseReason.None) return;
-            if (!Changed()) return;
-            var ans = ThemedBox.Show(this, "Kaydedilmemiş değişiklikler var. Kaydedilsin mi?", "Ayarlar",
-                MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-            if (ans == DialogResult.Cancel || (ans == DialogResult.Yes && !TrySave())) e.Cancel = true;
-            else if (ans == DialogResult.Yes) DialogResult = DialogResult.OK;
         }
 
         // ---------------- Fiş yazıcısı ----------------

@@ -52,9 +52,6 @@ namespace EsnafKasa.UI
                         list.Add(Pair("TAMAM", DialogResult.OK)); list.Add(Pair("VAZGEÇ", DialogResult.Cancel)); break;
                     case MessageBoxButtons.YesNo:
                         list.Add(Pair("EVET", DialogResult.Yes)); list.Add(Pair("HAYIR", DialogResult.No)); break;
-                    case MessageBoxButtons.YesNoCancel:
-                        list.Add(Pair("EVET", DialogResult.Yes)); list.Add(Pair("HAYIR", DialogResult.No));
-                        list.Add(Pair("VAZGEÇ", DialogResult.Cancel)); break;
                     case MessageBoxButtons.RetryCancel:
                         list.Add(Pair("TEKRAR", DialogResult.Retry)); list.Add(Pair("VAZGEÇ", DialogResult.Cancel)); break;
                     default:
