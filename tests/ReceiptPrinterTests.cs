@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EsnafKasa.Tests
 {
-    // Fiş, CUPS'taki "FisYazici" PDF yazıcısına basılır (.ci/run ve README kurar); çıktı ~/PDF altına düşer.
+    // Fiş, CUPS'taki "FisYazici" PDF yazıcısına basılır (.ci/run ve README kurar); çıktı kullanıcının ev klasöründe PDF/ altına düşer.
     [Collection("db")]
     public class ReceiptPrinterTests
     {
@@ -21,9 +21,11 @@ namespace EsnafKasa.Tests
             Assert.False(ReceiptPrinter.AutoPrintEnabled);
 
             AppSettings.Set("receipt_printer", "YokBoyleYazici");
-            Assert.NotNull(ReceiptPrinter.TryPrintTest());   // hata mesajı döner, satış akışı çökmez
+            Assert.Equal("Yazıcı bulunamadı: YokBoyleYazici", ReceiptPrinter.TryPrintTest());   // satış akışı çökmez
 
-            string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            // cups-pdf, işin sahibinin passwd'deki ev klasörüne yazar (HOME başka yeri gösterse de).
+            string home = File.ReadLines("/etc/passwd").Select(l => l.Split(':')).First(f => f[0] == Environment.UserName)[5];
+            string outDir = Path.Combine(home, "PDF");
             Directory.CreateDirectory(outDir);
             var before = Directory.GetFiles(outDir).ToList();
             AppSettings.Set("receipt_printer", "FisYazici");
