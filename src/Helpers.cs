@@ -14,9 +14,12 @@ namespace EsnafKasa
             if (s.Length == 0) return 0m;
 
             // Hem '.' hem ',' destekle: son ayracı ondalık kabul et.
+            // Virgülsüz ve noktası üçerli gruplar ayıran tutar ("2.000", "1.250.000") binliktir.
             string normalized = s.Replace(',', '.');
             int lastDot = normalized.LastIndexOf('.');
-            if (lastDot >= 0)
+            if (System.Text.RegularExpressions.Regex.IsMatch(s, @"^-?[1-9]\d{0,2}(\.\d{3})+$"))
+                normalized = s.Replace(".", "");
+            else if (lastDot >= 0)
             {
                 string intPart = normalized.Substring(0, lastDot).Replace(".", "");
                 string decPart = normalized.Substring(lastDot + 1);

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using BrarizoApi;
 using EsnafKasa.Data;
 using EsnafKasa.Forms;
@@ -22,16 +24,17 @@ namespace EsnafKasa.Tests
         private readonly BrarizoStub _stub = new BrarizoStub();
         private readonly string _dbPath = Path.Combine(Path.GetTempPath(), "brarizo-" + Guid.NewGuid().ToString("N") + ".db");
         private readonly BrarizoApiClient _api = new BrarizoApiClient();
+        private readonly int _port;
 
         public BrarizoApiClientTests()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _stub.Start(port, Token);
+            _stub.Start(_port, Token);
             Database.Initialize(_dbPath);
-            AppSettings.Set("api_base", "http://127.0.0.1:" + port);
+            AppSettings.Set("api_base", "http://127.0.0.1:" + _port);
             AppSettings.Set("api_token", Token);
         }
 
@@ -93,6 +96,62 @@ namespace EsnafKasa.Tests
             Assert.Null(stored.Barcode);
             Assert.True(stored.IsOnline);
             Assert.Equal(product.Image, repo.GetImage(stored.Id));
+        }
+
+        // await'lerin devamı bu kuyruğa düşer ve testin kendi iş parçacığında çalışır.
+        private sealed class Queue : SynchronizationContext
+        {
+            private readonly System.Collections.Concurrent.ConcurrentQueue<Action> _work = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) => _work.Enqueue(() => d(state));
+            public void Drain() { while (_work.TryDequeue(out var a)) a(); }
+        }
+
+        // Formu gösterir; açılan bilgi kutularını kapatarak iş bitene dek mesaj döngüsünü ve kuyruğu çevirir.
+        private static void Run(Form f, Func<bool> done)
+        {
+            var old = SynchronizationContext.Current;
+            var queue = new Queue();
+            SynchronizationContext.SetSynchronizationContext(queue);
+            using (var closer = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                closer.Tick += (s, e) => { foreach (var m in Application.OpenForms.Cast<Form>().Where(o => o.Modal).ToList()) m.Close(); };
+                closer.Start();
+                if (!f.Visible) f.Show();
+                for (int i = 0; i < 1000 && !done(); i++) { Application.DoEvents(); queue.Drain(); Thread.Sleep(10); }
+                Assert.True(done());
+            }
+            SynchronizationContext.SetSynchronizationContext(old);
+        }
+
+        private static void Call(Form f, string method)
+        {
+            Task task = null;
+            Run(f, () => (task = task ?? (Task)typeof(CatalogImportForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null)).IsCompleted);
+        }
+
+        [Fact]
+        public void DemoImportTakesTheCheckedRowOfASortedGridAndStandardCatalogIsNoDemo()
+        {
+            _stub.Stop();
+            _stub.Start(_port, BrarizoApiClient.DemoToken);
+            AppSettings.Set("api_token", BrarizoApiClient.DemoToken);
+            var repo = new ProductRepository();
+            using (var f = new CatalogImportForm())
+            {
+                var grid = f.Controls.OfType<DataGridView>().Single();
+                Run(f, () => grid.Rows.Count > 0);                       // Shown: demo listesi
+                grid.Sort(grid.Columns["Urun"], System.ComponentModel.ListSortDirection.Descending);
+                grid.Rows[0].Cells["Sec"].Value = true;
+                Call(f, "ImportSelected");
+                Assert.Equal(grid.Rows[0].Cells["Urun"].Value, repo.All(false).Single(p => p.IsDemo).Name);
+
+                Call(f, "LoadStandartKatalog");
+                grid.Rows[0].Cells["Sec"].Value = true;
+                var standard = grid.Rows[0].Cells["Urun"].Value;
+                Call(f, "ImportSelected");
+                Assert.Single(repo.All(false), p => p.IsDemo);
+                Assert.Single(repo.All(false), p => p.Name == (string)standard && !p.IsDemo);
+            }
         }
     }
 }

@@ -99,6 +99,7 @@ PRAGMA user_version = 2;";
         {
             var ekmek = P("8690000000017");
             long id = Sell(PaymentType.Cash, null, Line(ekmek, 3));
+            _products.Update(ekmek);                                      // satıştan önce açılmış kart kaydedilir
             Assert.Equal(ekmek.Stock - 3, _products.Get(ekmek.Id).Stock);
             var mv = Assert.Single(new StockRepository().Movements(DateTime.Today, DateTime.Today));
             Assert.Equal("Satis", mv.Type);
@@ -122,6 +123,7 @@ PRAGMA user_version = 2;";
             _sales.SaveReturn(id, new List<ReturnLine> { line }, PaymentType.Card, 9m, null);
 
             Assert.Equal(1m, _sales.ReturnedQtyByItem(id)[item.Id]);
+            Assert.Throws<InvalidOperationException>(() => _sales.Void(id, "x"));     // iadeli satış iptal edilmez
             Assert.Equal(ekmek.Stock - 1, _products.Get(ekmek.Id).Stock);
             var listed = _sales.List(DateTime.Today, DateTime.Today);
             Assert.Equal(9m, listed.Single(s => s.Id == id).RefundedTotal);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using EsnafKasa.Data;
 using EsnafKasa.Forms;
 using EsnafKasa.Models;
@@ -91,6 +92,19 @@ namespace EsnafKasa.Tests
             Assert.Equal(7.5m, customers.GetBalance(cid));
             Assert.Equal(cid, customers.FindCustomerIdBySale(id));
             Assert.Equal(299m, _products.FindByCode("8690000000024").Stock);
+        }
+
+        [Fact]
+        public void CashPaymentOpensOnTheAmountBoxAndReadsAThousandsDot()
+        {
+            using (var f = new CashPaymentForm(1500m))
+            {
+                f.Show();
+                Application.DoEvents();
+                var box = Assert.IsType<TextBox>(f.ActiveControl);
+                box.Text = "2.000";
+                Assert.Contains(f.Controls.OfType<Label>(), l => l.Text.StartsWith("Para Üstü") && l.Text.Contains("500,00"));
+            }
         }
 
         [Fact]

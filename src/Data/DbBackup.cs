@@ -72,7 +72,7 @@ namespace EsnafKasa.Data
         static void BackupToFile(SqliteConnection src, string destPath)
         {
             if (File.Exists(destPath)) File.Delete(destPath);
-            var csb = new SqliteConnectionStringBuilder { DataSource = destPath, Mode = SqliteOpenMode.ReadWriteCreate };
+            var csb = new SqliteConnectionStringBuilder { DataSource = destPath, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false };
             using (var dest = new SqliteConnection(csb.ToString()))
             {
                 dest.Open();

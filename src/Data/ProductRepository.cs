@@ -99,7 +99,7 @@ SELECT last_insert_rowid();";
                 {
                     cmd.CommandText = @"
 UPDATE products SET barcode=@barcode, plu=@plu, stok_no=@stokno, name=@name, aciklama=@aciklama, category=@category,
-    unit_type=@unit, price=@price, tax_rate=@tax, stock=@stock, cost_price=@cost, min_stock=@min, is_active=@active,
+    unit_type=@unit, price=@price, tax_rate=@tax, cost_price=@cost, min_stock=@min, is_active=@active,
     online_id=@onlineid, is_online=@online, is_demo=@demo,
     fiyat2=@f2, fiyat3=@f3, fiyat4=@f4, fiyat5=@f5, fiyat6=@f6, fiyat7=@f7, fiyat8=@f8, fiyat9=@f9, fiyat10=@f10
 WHERE id=@id;";

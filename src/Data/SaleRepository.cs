@@ -274,7 +274,7 @@ FROM sale_items WHERE sale_id=@sid ORDER BY id;";
                 var origItems = new List<SaleItem>();
                 using (var cmd = conn.CreateCommand())
                 {
-                    cmd.CommandText = "SELECT id, product_id, name FROM sale_items WHERE sale_id=@sid ORDER BY id;";
+                    cmd.CommandText = "SELECT id, product_id, name, quantity FROM sale_items WHERE sale_id=@sid ORDER BY id;";
                     cmd.Parameters.AddWithValue("@sid", originalSaleId);
                     using (var reader = cmd.ExecuteReader())
                     {
@@ -284,7 +284,8 @@ FROM sale_items WHERE sale_id=@sid ORDER BY id;";
                             {
                                 Id = Convert.ToInt64(reader.GetValue(0)),
                                 ProductId = reader.IsDBNull(1) ? (long?)null : Convert.ToInt64(reader.GetValue(1)),
-                                Name = reader.GetString(2)
+                                Name = reader.GetString(2),
+                                Quantity = Convert.ToDecimal(reader.GetValue(3))
                             });
                         }
                     }
@@ -314,10 +315,12 @@ GROUP BY si.product_id, si.name;";
                 }
 
                 // 3) Her orijinal kalem için iade edilmiş toplam adeti bul; yoksa 0.
+                //    Aynı ürün birden çok satırdaysa toplam, satırlara sırayla (en çok satılan kadar) dağıtılır.
                 foreach (var oi in origItems)
                 {
                     var key = (oi.ProductId.HasValue ? "p:" + oi.ProductId.Value : "p:-") + "|" + oi.Name;
-                    result[oi.Id] = returnedByKey.TryGetValue(key, out var q) ? q : 0m;
+                    result[oi.Id] = returnedByKey.TryGetValue(key, out var q) ? Math.Min(q, oi.Quantity) : 0m;
+                    returnedByKey[key] = q - result[oi.Id];
                 }
             }
             return result;
@@ -339,7 +342,7 @@ GROUP BY si.product_id, si.name;";
                         using (var cmd = conn.CreateCommand())
                         {
                             cmd.Transaction = transaction;
-                            cmd.CommandText = "SELECT sale_no, COALESCE(is_voided,0), is_return FROM sales WHERE id=@id;";
+                            cmd.CommandText = "SELECT sale_no, COALESCE(is_voided,0), is_return, EXISTS(SELECT 1 FROM sales r WHERE r.is_return=1 AND r.original_sale_id=sales.id) FROM sales WHERE id=@id;";
                             cmd.Parameters.AddWithValue("@id", saleId);
                             using (var reader = cmd.ExecuteReader())
                             {
@@ -350,6 +353,8 @@ GROUP BY si.product_id, si.name;";
                                     throw new InvalidOperationException("Bu satış zaten iptal edilmiş.");
                                 if (Convert.ToInt32(reader.GetValue(2)) == 1)
                                     throw new InvalidOperationException("İade fişi iptal edilemez.");
+                                if (Convert.ToInt32(reader.GetValue(3)) == 1)
+                                    throw new InvalidOperationException("Bu satışın iadesi var — iptal edilemez.");
                             }
                         }
 

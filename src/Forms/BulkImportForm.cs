@@ -176,9 +176,9 @@ namespace EsnafKasa.Forms
             string t = (title ?? "").ToLowerInvariant().Replace("ı", "i").Trim();
             if (t.Contains("barkod") || t == "barcode" || t.Contains("barcode")) return IndexOf("Barkod");
             if (t.Contains("stok no") || t == "stokno" || t.Contains("stok kod") || t.Contains("stok_no")) return IndexOf("Stok No");
-            if (t.Contains("aciklama") || t.Contains("açıklama")) return IndexOf("Aciklama");
+            if (t.Contains("aciklama") || t.Contains("açiklama")) return IndexOf("Aciklama");
             if (t.Contains("urun") || t.Contains("ürün") || t.Contains("ad") || t.Contains("isim") || t.Contains("name")) return IndexOf("Urun Adi");
-            if (t.Contains("alis") || t.Contains("alış") || t.Contains("maliyet") || t.Contains("cost")) return IndexOf("Alis Fiyati");
+            if (t.Contains("alis") || t.Contains("aliş") || t.Contains("maliyet") || t.Contains("cost")) return IndexOf("Alis Fiyati");
             if (t.Contains("kategori") || t.Contains("grup")) return IndexOf("Kategori");
             if (t.Contains("birim") || t.Contains("unit")) return IndexOf("Birim");
             if (t.Contains("kdv") || t.Contains("vergi") || t.Contains("tax")) return IndexOf("KDV");
@@ -187,7 +187,7 @@ namespace EsnafKasa.Forms
             if (t.Contains("nakit")) return IndexOfFiyat(3);
             for (int lv = 10; lv >= 1; lv--)
                 if (t.Contains("fiyat" + lv) || t.Contains("fiyat " + lv)) return IndexOfFiyat(lv);
-            if (t == "fiyat" || t.Contains("satis") || t.Contains("satış")) return IndexOfFiyat(1);
+            if (t == "fiyat" || t.Contains("satis") || t.Contains("satiş")) return IndexOfFiyat(1);
             return 0;
         }
 

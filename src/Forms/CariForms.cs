@@ -457,7 +457,7 @@ namespace EsnafKasa.Forms
             string ad = (_txtAd.Text ?? string.Empty).Trim();
             if (ad.Length == 0) { ThemedBox.Show(this, "Müşteri adı zorunludur.", "Cari"); _txtAd.Focus(); return; }
 
-            var c = _editing ?? new Customer();
+            var c = _editing == null ? new Customer() : new Customer { Id = _editing.Id, OlusturmaTarihi = _editing.OlusturmaTarihi, Bakiye = _editing.Bakiye };
             c.Ad = ad;
             c.Telefon = string.IsNullOrWhiteSpace(_txtTel.Text) ? null : _txtTel.Text.Trim();
             c.FiyatSeviyesi = _cmbLevel.SelectedIndex + 1;

@@ -168,8 +168,7 @@ namespace EsnafKasa.Forms
             Controls.Add(_lblTotal);
 
             UpdateChange();
-            _txtReceived.SelectAll();
-            _txtReceived.Focus();
+            Shown += (s, e) => { _txtReceived.SelectAll(); _txtReceived.Focus(); };
         }
 
         private void UpdateChange()

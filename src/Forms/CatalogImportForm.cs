@@ -213,7 +213,7 @@ namespace EsnafKasa.Forms
                 {
                     SetBusy(false, "API ayarli degil. Ana ekrandaki AYARLAR'dan token girin.");
                     _items.Clear();
-                    Refresh();
+                    _grid.Rows.Clear();
                     return;
                 }
 
@@ -257,9 +257,10 @@ namespace EsnafKasa.Forms
                 {
                     SetBusy(false, "API ayarli degil. Ana ekrandaki AYARLAR'dan token girin.");
                     _items.Clear();
-                    Refresh();
+                    _grid.Rows.Clear();
                     return;
                 }
+                _demoImport = false;
                 _items = await _api.GetStandartKatalogAsync();
                 RefillGrid();
                 _lblStatus.Text = string.Format("{0} standart \u00e7e\u015fit listelendi (fiyat girilince sat\u0131\u015fta g\u00f6r\u00fcn\u00fcr).", _items.Count);
@@ -310,6 +311,7 @@ namespace EsnafKasa.Forms
             {
                 int idx = _grid.Rows.Add();
                 var row = _grid.Rows[idx];
+                row.Tag = p;
                 row.Cells["Sec"].Value = false;
                 row.Cells["Urun"].Value = p.Name;
                 row.Cells["Kategori"].Value = p.Category;
@@ -334,7 +336,7 @@ namespace EsnafKasa.Forms
             {
                 var chk = _grid.Rows[i].Cells["Sec"].Value;
                 bool on = (chk is bool) && (bool)chk;
-                if (on && i < _items.Count) selected.Add(_items[i]);
+                if (on && _grid.Rows[i].Tag is OnlineProduct item) selected.Add(item);
             }
             if (selected.Count == 0)
             {

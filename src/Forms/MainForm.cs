@@ -300,7 +300,7 @@ namespace EsnafKasa.Forms
 
         private void LoadTiles()
         {
-            foreach (Control c in _tiles.Controls) c.Dispose();
+            while (_tiles.Controls.Count > 0) { Control c = _tiles.Controls[0]; (c as Button)?.Image?.Dispose(); c.Dispose(); }
             _tiles.Controls.Clear();
             List<Product> pinned;
             try { pinned = _products.GetPinned(); } catch { return; }

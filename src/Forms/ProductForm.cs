@@ -109,8 +109,7 @@ namespace EsnafKasa.Forms
                 _grid.SelectionChanged += (s, e) =>
                 {
                     if (_filling || _grid.CurrentRow == null || !_grid.CurrentRow.Selected) return;
-                    int i = _grid.CurrentRow.Index;
-                    if (i >= 0 && i < _shown.Count && _shown[i].Id != (_current?.Id ?? 0)) LoadCard(_shown[i]);
+                    if (_grid.CurrentRow.Tag is Product sel && sel.Id != (_current?.Id ?? 0)) LoadCard(sel);
                 };
                 _txtSearch = new TextBox { Dock = DockStyle.Top, Font = new Font("Segoe UI", 14F), BorderStyle = BorderStyle.FixedSingle };
                 TouchKeyboard.Attach(_txtSearch, TouchKeyMode.Full);
@@ -224,7 +223,7 @@ namespace EsnafKasa.Forms
         // ---------------- Liste ----------------
         private void ReloadList(long? selectId)
         {
-            try { _all = _repo.All(onlyActive: false); } catch { _all = new List<Product>(); }
+            try { _all = _repo.All(onlyActive: false); } catch (Exception ex) { _all = new List<Product>(); ThemedBox.Show("Ürünler alınamadı:\n" + ex.Message, "Ürün"); }
             ApplyFilter(selectId);
         }
 
@@ -241,6 +240,7 @@ namespace EsnafKasa.Forms
                     && !Helpers.ContainsTr(p.StokNo, q) && !Helpers.ContainsTr(p.Category, q)) continue;
                 _shown.Add(p);
                 int r = _grid.Rows.Add(p.Name + (p.IsActive ? "" : " (pasif)"), p.Barcode ?? p.Plu ?? "", Helpers.Money(p.Price));
+                _grid.Rows[r].Tag = p;
                 if (!p.IsActive) _grid.Rows[r].DefaultCellStyle.ForeColor = Color.Gray;
             }
             _grid.ClearSelection();

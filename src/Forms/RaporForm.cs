@@ -227,7 +227,11 @@ namespace EsnafKasa.Forms
             var to = _dpTo.Value.Date;
             RevenueSummary sm = _rep.Summary(from, to);
 
-            _cards.Controls.Clear();
+            while (_cards.Controls.Count > 0)
+            {
+                foreach (Control l in _cards.Controls[0].Controls) l.Font.Dispose();
+                _cards.Controls[0].Dispose();
+            }
             _cards.Controls.Add(Card("Ciro (KDV dahil)", Helpers.Money(sm.Total), Theme.PayCash));
             _cards.Controls.Add(Card("Brüt Kâr (yaklaşık)", Helpers.Money(sm.Profit), Theme.PayCard));
             _cards.Controls.Add(Card("Satış Adedi", sm.SaleCount.ToString(), Theme.NeutralBtn));

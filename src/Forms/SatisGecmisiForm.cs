@@ -373,15 +373,20 @@ namespace EsnafKasa.Forms
             }
             if (lines == null || lines.Count == 0 || refundTotal <= 0) return;
 
-            var isVeresiye = _selected.PaymentType == PaymentType.Account;
+            // Parçalı satışın veresiye kısmı: iade önce kalan cari borçtan düşülür, artanı kasadan ödenir.
+            var cariIade = _selected.PaymentType == PaymentType.Account ? refundTotal
+                : _selected.PaymentType == PaymentType.Split ? Math.Min(refundTotal, Math.Max(0M, ParseBreakdownVeresiye(sale.PaymentBreakdown) - _selected.RefundedTotal)) : 0M;
+            var isVeresiye = cariIade > 0;
             var bilgi = "İade tutarı: " + Helpers.Money(refundTotal) + "\n\n" +
-                        (isVeresiye
+                        (cariIade >= refundTotal
                           ? "Bu tutar müşterinin cari hesabından DÜŞÜLECEK (alacak/tahsilat)."
+                          : isVeresiye
+                          ? Helpers.Money(cariIade) + " cari hesaptan DÜŞÜLECEK, " + Helpers.Money(refundTotal - cariIade) + " kasadan ÖDENECEK."
                           : "Bu tutar kasadan ÖDENECEK (nakit/kart iadesi).") +
                         "\n\nDevam edilsin mi?";
             if (ThemedBox.Show(this, bilgi, "İade Onayı", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
-            var refundCash = isVeresiye ? 0M : refundTotal;
+            var refundCash = refundTotal - cariIade;
             try
             {
                 _sales.SaveReturn(_selected.Id, lines, _selected.PaymentType, refundCash, null);
@@ -398,7 +403,7 @@ namespace EsnafKasa.Forms
                 try { cid = _customers.FindCustomerIdBySale(_selected.Id); } catch { cid = null; }
                 if (cid != null)
                 {
-                    try { _customers.AddTransaction(cid.Value, "tahsilat", refundTotal, _selected.Id, "İade (Satış #" + _selected.SaleNo + ")"); }
+                    try { _customers.AddTransaction(cid.Value, "tahsilat", cariIade, _selected.Id, "İade (Satış #" + _selected.SaleNo + ")"); }
                     catch (Exception exAcct)
                     {
                         ThemedBox.Show(this, "DİKKAT: İade kaydedildi ancak cari ALACAK yazılamadı.\nLütfen cari ekranından elle tahsilat girin.\n\n" + exAcct.Message,

@@ -26,7 +26,7 @@ namespace EsnafKasa.Forms
         public UrunAraForm(IProductRepository repo)
         {
             _repo = repo ?? new ProductRepository();
-            try { _all = _repo.All(true); } catch { _all = new List<Product>(); }
+            try { _all = _repo.All(true); } catch (Exception ex) { _all = new List<Product>(); ThemedBox.Show("Ürünler alınamadı:\n" + ex.Message, "Ürün Ara"); }
 
             Text = "Ürün Ara";
             var wa = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea;
@@ -167,7 +167,7 @@ namespace EsnafKasa.Forms
             _grid.SuspendLayout();
             _grid.Rows.Clear();
             foreach (var p in _shown)
-                _grid.Rows.Add(p.Name, p.Category, p.Barcode, Helpers.Money(p.Price), Helpers.Qty(p.Stock));
+                _grid.Rows[_grid.Rows.Add(p.Name, p.Category, p.Barcode, Helpers.Money(p.Price), Helpers.Qty(p.Stock))].Tag = p;
             _grid.ClearSelection();
             _grid.ResumeLayout();
 
@@ -180,8 +180,8 @@ namespace EsnafKasa.Forms
 
         private void PickAt(int rowIndex)
         {
-            if (rowIndex < 0 || rowIndex >= _shown.Count) return;
-            Selected = _shown[rowIndex];
+            if (rowIndex < 0 || rowIndex >= _grid.Rows.Count) return;
+            Selected = (Product)_grid.Rows[rowIndex].Tag;
             DialogResult = DialogResult.OK;
             Close();
         }

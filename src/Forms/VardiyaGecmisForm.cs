@@ -97,7 +97,7 @@ namespace EsnafKasa.Forms
         private void Reload()
         {
             try { _list = _repo.ListRecent(100); }
-            catch { _list = new List<Shift>(); }
+            catch (Exception ex) { _list = new List<Shift>(); ThemedBox.Show("Vardiyalar alınamadı:\n" + ex.Message, "Vardiya Geçmişi"); }
             _grid.Rows.Clear();
             foreach (var s in _list)
             {

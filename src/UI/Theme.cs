@@ -158,6 +158,8 @@ namespace EsnafKasa.UI
                 foreach (Form f in Application.OpenForms)
                 {
                     if (!f.IsHandleCreated || !_darkened.Add(f.Handle)) continue;
+                    IntPtr h = f.Handle;
+                    f.HandleDestroyed += (s, e) => _darkened.Remove(h);
                     int on = 1;
                     DwmSetWindowAttribute(f.Handle, 20, ref on, sizeof(int));
                 }

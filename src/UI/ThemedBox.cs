@@ -15,13 +15,14 @@ namespace EsnafKasa.UI
             MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None)
         {
             using (var f = new Form())
+            using (Font fBody = new Font("Segoe UI", 12F), fHead = new Font("Segoe UI", 14F, FontStyle.Bold))
             {
                 f.Text = caption ?? "";
                 Theme.MakeBorderlessDialog(f);
                 f.StartPosition = owner != null ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
                 f.BackColor = Theme.LightBg;
                 f.ForeColor = Theme.LightText;
-                f.Font = new Font("Segoe UI", 12F);
+                f.Font = fBody;
                 f.KeyPreview = true;
                 f.TopMost = owner == null;
 
@@ -31,7 +32,7 @@ namespace EsnafKasa.UI
                 {
                     Dock = DockStyle.Top, Height = 52, BackColor = head, ForeColor = Color.White,
                     Text = (caption ?? "").ToUpper(new System.Globalization.CultureInfo("tr-TR")), TextAlign = ContentAlignment.MiddleCenter,
-                    Font = new Font("Segoe UI", 14F, FontStyle.Bold)
+                    Font = fHead
                 };
                 Size need = TextRenderer.MeasureText(text ?? "", f.Font, new Size(560, 0), TextFormatFlags.WordBreak);
                 var lblMsg = new Label

@@ -95,6 +95,7 @@ namespace EsnafKasa.Services.Printing
             using (StringFormat left = new StringFormat(StringFormatFlags.NoClip))
             using (StringFormat cen = new StringFormat(StringFormatFlags.NoClip) { Alignment = StringAlignment.Center })
             using (StringFormat far = new StringFormat(StringFormatFlags.NoClip) { Alignment = StringAlignment.Far })
+            using (StringFormat trim = new StringFormat(StringFormatFlags.NoWrap | StringFormatFlags.NoClip) { Trimming = StringTrimming.EllipsisCharacter })
             {
                 Action<float> rule = yy =>
                 {
@@ -119,7 +120,7 @@ namespace EsnafKasa.Services.Printing
                 {
                     if (y > bottom - 60) { e.HasMorePages = true; return i; }
                     SaleItem it = sale.Items[i];
-                    g.DrawString(it.Name ?? "", fBold, br, new RectangleF(x, y, w, 13), new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip });
+                    g.DrawString(it.Name ?? "", fBold, br, new RectangleF(x, y, w, 13), trim);
                     y += 13;
                     string line = (it.UnitType == UnitType.Weight
                         ? it.Quantity.ToString("0.000") + " kg"
