@@ -125,7 +125,7 @@ namespace EsnafKasa.Tests
 
         private static void Call(Form f, string method)
         {
-            Task task = null;
+            Task task = null;                    // Run'ın kuyruğu kurulduktan sonra başlatılır: await'ler ona döner
             Run(f, () => (task = task ?? (Task)typeof(CatalogImportForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null)).IsCompleted);
         }
 
