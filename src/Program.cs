@@ -136,7 +136,7 @@ namespace EsnafKasa
                     mainForm.BeginInvoke(new Action(() =>
                     {
                         if (!DoAuth(mainForm)) { mainForm.Close(); return; }
-                        if (!DoShiftChoose(mainForm)) { mainForm.Close(); return; }
+                        if (!LoginAndChooseShift(mainForm)) { mainForm.Close(); return; }
                         mainForm.PostLoginRefresh();
                     }));
                 };
@@ -144,7 +144,7 @@ namespace EsnafKasa
                 return;
             }
             // Uygulama kullanıcı girişi ile başlar; vardiya seçilince ana ekran açılır.
-            if (!DoShiftChoose(null)) return;
+            if (!LoginAndChooseShift(null)) return;
             Application.Run(new MainForm());
         }
 
@@ -181,7 +181,7 @@ namespace EsnafKasa
         }
 
         /// <summary>Kullanıcı girişi ve ardından vardiya seçimi.</summary>
-        internal static bool DoShiftChoose(IWin32Window owner)
+        internal static bool LoginAndChooseShift(IWin32Window owner)
         {
             try
             {

@@ -538,10 +538,10 @@ SELECT last_insert_rowid();";
                             cmd.Parameters.AddWithValue("@pay", (int)paymentType);
                             cmd.Parameters.AddWithValue("@cashRecv", -refundCash);
                             cmd.Parameters.AddWithValue("@orig", originalSaleId);
-                            var uid = Session.CurrentUser?.Id;
-                            cmd.Parameters.AddWithValue("@user", uid.HasValue ? (object)uid.Value : DBNull.Value);
-                            var shid = Session.CurrentShift?.Id;
-                            cmd.Parameters.AddWithValue("@shift", shid.HasValue ? (object)shid.Value : DBNull.Value);
+                            var userId = Session.CurrentUser?.Id;
+                            cmd.Parameters.AddWithValue("@user", userId.HasValue ? (object)userId.Value : DBNull.Value);
+                            var shiftId = Session.CurrentShift?.Id;
+                            cmd.Parameters.AddWithValue("@shift", shiftId.HasValue ? (object)shiftId.Value : DBNull.Value);
                             cmd.Parameters.AddWithValue("@created", now);
                             returnSaleId = (long)cmd.ExecuteScalar();
                         }

@@ -68,8 +68,8 @@ namespace EsnafKasa.Data
                         cmd.ExecuteNonQuery();
                     }
                     decimal diff = newStock - oldStock;
-                    string n = "Sayim: " + Helpers.Qty(oldStock) + " -> " + Helpers.Qty(newStock) + (string.IsNullOrWhiteSpace(note) ? "" : " | " + note);
-                    InsertMovement(con, tx, productId, StockMovementType.Adjustment, diff, n, now);
+                    string movementNote = "Sayim: " + Helpers.Qty(oldStock) + " -> " + Helpers.Qty(newStock) + (string.IsNullOrWhiteSpace(note) ? "" : " | " + note);
+                    InsertMovement(con, tx, productId, StockMovementType.Adjustment, diff, movementNote, now);
                     tx.Commit();
                 }
             }

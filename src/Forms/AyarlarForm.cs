@@ -34,7 +34,7 @@ namespace EsnafKasa.Forms
 
         private TabControl _tabs;
         private TabPage _pageYonetici;
-        private TextBox _txtBusiness, _txtPin1, _txtPin2, _txtApiBase, _txtApiToken, _txtTouchReport;
+        private TextBox _txtBusiness, _txtPin, _txtPinRepeat, _txtApiBase, _txtApiToken, _txtTouchReport;
         private TextBox _txtExtraDir;
         private readonly TextBox[] _txtLevels = new TextBox[LevelCount];
         private CheckBox _chkSound, _chkKeyboard, _chkImages, _chkAutoPrint, _chkPin;
@@ -144,9 +144,9 @@ namespace EsnafKasa.Forms
         {
             var tbl = Rows();
             Row(tbl, "Açılış PIN'i:", _chkPin = Chk("chkLoginPin", "Program açılırken PIN sor"));
-            Row(tbl, "Yeni PIN:", _txtPin1 = Txt("txtPin", TouchKeyMode.Numeric));
-            Row(tbl, "Yeni PIN (tekrar):", _txtPin2 = Txt("txtPinRepeat", TouchKeyMode.Numeric));
-            _txtPin1.UseSystemPasswordChar = _txtPin2.UseSystemPasswordChar = true;
+            Row(tbl, "Yeni PIN:", _txtPin = Txt("txtPin", TouchKeyMode.Numeric));
+            Row(tbl, "Yeni PIN (tekrar):", _txtPinRepeat = Txt("txtPinRepeat", TouchKeyMode.Numeric));
+            _txtPin.UseSystemPasswordChar = _txtPinRepeat.UseSystemPasswordChar = true;
             Row(tbl, "", Hint("Boş bırakılırsa mevcut PIN korunur. En az 4 rakam."));
             _gridAudit = Grid("gridAudit", "Tarih", 22, "Kullanıcı", 18, "İşlem", 18, "Ayrıntı", 42);
             foreach (var r in Audit.Recent(200)) _gridAudit.Rows.Add(r.CreatedAt, r.UserAd, r.Islem, r.Detay);
@@ -424,8 +424,8 @@ namespace EsnafKasa.Forms
             string extra;
             if (d.TryGetValue("backup_extra_dir", out extra) && extra.Length > 0 && !Directory.Exists(extra))
                 return "Ek yedek klasörü bulunamadı:\n" + extra;
-            string pin = _txtPin1.Text.Trim();
-            if (pin.Length > 0 || _txtPin2.Text.Trim().Length > 0) return PinError(pin, _txtPin2.Text);
+            string pin = _txtPin.Text.Trim();
+            if (pin.Length > 0 || _txtPinRepeat.Text.Trim().Length > 0) return PinError(pin, _txtPinRepeat.Text);
             if (_chkPin.Checked && AppSettings.Get("admin_pin", "").Length == 0)
                 return "Açılış PIN'ini açmak için önce yeni bir PIN belirleyin.";
             return null;
@@ -438,11 +438,11 @@ namespace EsnafKasa.Forms
             string err = ValidateSettings(d);
             if (err != null) return err;
             foreach (var kv in d) AppSettings.Set(kv.Key, kv.Value);
-            string pin = _txtPin1.Text.Trim();
+            string pin = _txtPin.Text.Trim();
             if (pin.Length > 0)
             {
                 AppSettings.Set("admin_pin", PinHasher.Hash(pin));
-                _txtPin1.Text = _txtPin2.Text = "";
+                _txtPin.Text = _txtPinRepeat.Text = "";
                 Audit.Log("ayar", "Açılış PIN'i değiştirildi");
             }
             _loaded = d;

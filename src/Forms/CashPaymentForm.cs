@@ -49,7 +49,7 @@ namespace EsnafKasa.Forms
             };
 
             Panel pnlReceived = new Panel { Dock = DockStyle.Top, Height = 80, Padding = new Padding(20, 14, 20, 0) };
-            Label lblLabel = new Label
+            Label lblReceived = new Label
             {
                 Text = "Alınan tutar:",
                 Dock = DockStyle.Left,
@@ -66,7 +66,7 @@ namespace EsnafKasa.Forms
             };
             _txtReceived.TextChanged += (s, e) => UpdateChange();
             pnlReceived.Controls.Add(_txtReceived);
-            pnlReceived.Controls.Add(lblLabel);
+            pnlReceived.Controls.Add(lblReceived);
 
             FlowLayoutPanel pnlQuick = new FlowLayoutPanel
             {

@@ -355,8 +355,8 @@ namespace EsnafKasa.Forms
                     // Demo: once koleksiyonu veritabanindan sil, sonra secilenleri ekle.
                     _repo.DeleteDemo();
 
-                    int added = 0, failed = 0;
-                    var errors = new List<string>();
+                    int demoAdded = 0, demoFailed = 0;
+                    var demoErrors = new List<string>();
                     foreach (var op in selected)
                     {
                         try
@@ -367,28 +367,28 @@ namespace EsnafKasa.Forms
                             p.IsDemo = true;
                             p.Image = imgBytes;
                             _repo.Insert(p);
-                            added++;
+                            demoAdded++;
                         }
                         catch (Exception ex)
                         {
-                            failed++;
-                            errors.Add("- " + op.Name + ": " + ShortMsg(ex));
+                            demoFailed++;
+                            demoErrors.Add("- " + op.Name + ": " + ShortMsg(ex));
                         }
                     }
                     string dmsg = string.Format("DEMO aktarım tamamlandı.\n\n  Eklenen : {0}\n  Başarısız: {1}",
-                        added, failed);
-                    if (failed > 0) dmsg += "\n\n" + string.Join("\n", errors.Take(10));
+                        demoAdded, demoFailed);
+                    if (demoFailed > 0) dmsg += "\n\n" + string.Join("\n", demoErrors.Take(10));
                     ThemedBox.Show(dmsg, "Demo İçe Aktarım",
                         MessageBoxButtons.OK,
-                        added > 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                        demoAdded > 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                     DialogResult = DialogResult.OK;
                     return;
                 }
 
                 // Gercek katalog aktarimi: mevcut urunleri yukle ve eslestir.
                 var existing = _repo.All(onlyActive: true);
-                int added2 = 0, updated = 0, failed2 = 0;
-                var errors2 = new List<string>();
+                int added = 0, updated = 0, failed = 0;
+                var errors = new List<string>();
 
                 foreach (var op in selected)
                 {
@@ -419,27 +419,27 @@ namespace EsnafKasa.Forms
                             p.Image = imgBytes;            // null (lisanssız) → liste gelir, fotoğraf yok
                             _repo.Insert(p);
                             existing.Add(p);
-                            added2++;
+                            added++;
                         }
                     }
                     catch (Exception opEx)
                     {
-                        failed2++;
-                        errors2.Add("- " + op.Name + ": " + ShortMsg(opEx));
+                        failed++;
+                        errors.Add("- " + op.Name + ": " + ShortMsg(opEx));
                     }
                 }
 
                 string msg = string.Format("Aktarim tamamlandi.\n\n  Eklenen     : {0}\n  Guncellenen : {1}\n  Basarisiz   : {2}",
-                    added2, updated, failed2);
-                if (failed2 > 0)
-                    msg += "\n\nBasarisizlar:\n" + string.Join("\n", errors2.Take(15))
-                           + (errors2.Count > 15 ? "\n..." : "");
+                    added, updated, failed);
+                if (failed > 0)
+                    msg += "\n\nBasarisizlar:\n" + string.Join("\n", errors.Take(15))
+                           + (errors.Count > 15 ? "\n..." : "");
                 if (_standardMode && !_imagesAllowed)
                     msg += "\n\nNOT: Görseller İNDİRİLMEDİ — görseller için geçerli lisans gerekli.\nListe (ad/kategori/birim) başarıyla eklendi.";
 
                 ThemedBox.Show(msg, "Ice Aktarim",
                     MessageBoxButtons.OK,
-                    (added2 + updated) > 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                    (added + updated) > 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                 DialogResult = DialogResult.OK;
             }
             finally

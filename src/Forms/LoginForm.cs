@@ -99,14 +99,14 @@ namespace EsnafKasa.Forms
         /// <summary>PIN doğruysa oturumu açar; her deneme denetim izine yazılır.</summary>
         internal bool TryLogin(User user, string pin)
         {
-            User ok = _users.Authenticate(user.Id, pin);
-            if (ok == null)
+            User authenticated = _users.Authenticate(user.Id, pin);
+            if (authenticated == null)
             {
                 Audit.Log("giris-hata", "Hatalı PIN denemesi: " + user.Ad, user.Ad);
                 return false;
             }
-            Session.CurrentUser = ok;
-            Audit.Log("giris", "Kullanıcı girişi: " + ok.Ad, ok.Ad);
+            Session.CurrentUser = authenticated;
+            Audit.Log("giris", "Kullanıcı girişi: " + authenticated.Ad, authenticated.Ad);
             return true;
         }
     }

@@ -259,13 +259,13 @@ namespace EsnafKasa.Forms
                 return;
             }
             using (var z = new VardiyaZForm(Session.CurrentShift))
-                if (z.ShowDialog(this) != DialogResult.OK || !z.Closed) return;
+                if (z.ShowDialog(this) != DialogResult.OK || !z.ShiftClosed) return;
             Audit.Log("vardiya-kapat", "Vardiya #" + Session.CurrentShift.Id + " kapatıldı", null);
             Session.CurrentShift = null;
             Session.CurrentUser = null;
             SetCustomer(null);
             PostLoginRefresh();
-            if (!Program.DoShiftChoose(this)) { Close(); return; }
+            if (!Program.LoginAndChooseShift(this)) { Close(); return; }
             PostLoginRefresh();
         }
 

@@ -15,7 +15,7 @@ namespace EsnafKasa.Forms
         private readonly ICustomerRepository _customers = new CustomerRepository();
         ShiftRepository _shifts = new ShiftRepository();
 
-        // Vardiya geçmişi de aynı tarih aralığını göstermeli (bkz. Load()).
+        // Vardiya geçmişi de aynı tarih aralığını göstermeli (bkz. LoadReport()).
         private DateTimePicker _dpFrom, _dpTo;
         private FlowLayoutPanel _cards;
         private DataGridView _gridDaily;
@@ -60,7 +60,7 @@ namespace EsnafKasa.Forms
             _dpFrom = new DateTimePicker { Anchor = AnchorStyles.Left, Width = 120, Format = DateTimePickerFormat.Short, Font = new Font("Segoe UI", 11F) };
             _dpTo = new DateTimePicker { Anchor = AnchorStyles.Left, Width = 120, Format = DateTimePickerFormat.Short, Font = new Font("Segoe UI", 11F) };
             var rapor = MakeBtn("Getir", Theme.Accent, Color.White, 70);
-            rapor.Click += (s, e) => Load();
+            rapor.Click += (s, e) => LoadReport();
             var bugun = QuickBtn("Bugun", 0); var hafta = QuickBtn("Bu Hafta", 1);
             var ay = QuickBtn("Bu Ay", 2);
             var kasaOut = MakeBtn("Kasa -", Theme.Danger, Color.White, 84);
@@ -218,10 +218,10 @@ namespace EsnafKasa.Forms
             }
             _dpFrom.Value = from;
             _dpTo.Value = now.Date;
-            Load();
+            LoadReport();
         }
 
-        private void Load()
+        private void LoadReport()
         {
             var from = _dpFrom.Value.Date;
             var to = _dpTo.Value.Date;
@@ -303,7 +303,7 @@ namespace EsnafKasa.Forms
 
         private void CashMove(CashMovementType type)
         {
-            string lbl = type == CashMovementType.In ? "Kasaya giren tutar:" : "Kasadan cikan tutar:";
+            string prompt = type == CashMovementType.In ? "Kasaya giren tutar:" : "Kasadan cikan tutar:";
             using (var f = new Form
             {
                 Text = "Kasa Hareketi",
@@ -315,7 +315,7 @@ namespace EsnafKasa.Forms
                 MinimizeBox = false
             })
             {
-                var l = new Label { Text = lbl, Dock = DockStyle.Top, Height = 28, Padding = new Padding(12, 10, 0, 0) };
+                var l = new Label { Text = prompt, Dock = DockStyle.Top, Height = 28, Padding = new Padding(12, 10, 0, 0) };
                 var tb = new TextBox { Dock = DockStyle.Top, Margin = new Padding(12), Font = new Font("Segoe UI", 14F) };
                 var desc = new TextBox { Dock = DockStyle.Top, Font = new Font("Segoe UI", 11F) };
                 var dLabel = new Label { Text = "Açıklama:", Dock = DockStyle.Top, Height = 24, Padding = new Padding(12, 4, 0, 0) };
@@ -330,7 +330,7 @@ namespace EsnafKasa.Forms
                 decimal amt = Helpers.ParseDecimal(tb.Text);
                 if (amt <= 0) return;
                 _cash.Add(type, amt, desc.Text);
-                Load();
+                LoadReport();
             }
         }
 

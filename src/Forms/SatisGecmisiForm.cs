@@ -302,7 +302,7 @@ namespace EsnafKasa.Forms
             _gridItems.DataSource = detail.Items.ConvertAll(it => new
             {
                 ACIKLAMA = it.Name,
-                MIK\u0130KTAR = Helpers.Qty(it.Quantity) + " " + it.UnitLabel,
+                MIKİKTAR = Helpers.Qty(it.Quantity) + " " + it.UnitLabel,
                 FIYAT = Helpers.Money(it.UnitPrice),
                 KDV = Helpers.Qty(it.TaxRate) + "%",
                 TOPLAM = Helpers.Money(it.LineTotal)

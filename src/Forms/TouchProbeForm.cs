@@ -76,21 +76,21 @@ namespace EsnafKasa.Forms
 
         private void Tick(object sender, EventArgs e)
         {
-            foreach (var n in _open)
+            foreach (var sp in _open)
             {
                 try
                 {
-                    int c = n.BytesToRead;
+                    int c = sp.BytesToRead;
                     if (c > 0)
                     {
                         var tmp = new byte[c];
-                        int got = n.Read(tmp, 0, c);
-                        _bytes[n.PortName] += got;
-                        if (!_sample.ContainsKey(n.PortName))
+                        int got = sp.Read(tmp, 0, c);
+                        _bytes[sp.PortName] += got;
+                        if (!_sample.ContainsKey(sp.PortName))
                         {
                             var sb = new StringBuilder();
                             for (int i = 0; i < Math.Min(got, 12); i++) sb.Append(tmp[i].ToString("X2") + " ");
-                            _sample[n.PortName] = sb.ToString().Trim();
+                            _sample[sp.PortName] = sb.ToString().Trim();
                         }
                     }
                 }

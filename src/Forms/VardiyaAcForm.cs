@@ -92,10 +92,10 @@ namespace EsnafKasa.Forms
                 b.Click += (_, _) => AddChar(key);
                 grid.Controls.Add(b, (d - 1) % 3, (d - 1) / 3);
             }
-            var bZero = makeKey(",", Color.White, Theme.LightText); bZero.Click += (_, _) => AddChar(",");
-            grid.Controls.Add(bZero, 0, 3);
-            var bDigit0 = makeKey("0", Color.White, Theme.LightText); bDigit0.Click += (_, _) => AddChar("0");
-            grid.Controls.Add(bDigit0, 1, 3);
+            var bComma = makeKey(",", Color.White, Theme.LightText); bComma.Click += (_, _) => AddChar(",");
+            grid.Controls.Add(bComma, 0, 3);
+            var b0 = makeKey("0", Color.White, Theme.LightText); b0.Click += (_, _) => AddChar("0");
+            grid.Controls.Add(b0, 1, 3);
             var bBack = makeKey("Sil", Color.FromArgb(176, 100, 30), Color.White); bBack.Click += (_, _) => Backspace();
             grid.Controls.Add(bBack, 2, 3);
 

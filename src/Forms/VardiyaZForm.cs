@@ -17,7 +17,7 @@ namespace EsnafKasa.Forms
         private readonly decimal _expectedCash;
         private Label _lblCounted;
         private Label _lblDiff;
-        public bool Closed { get; private set; }
+        public bool ShiftClosed { get; private set; }
 
         private readonly ReportRepository _rep = new ReportRepository();
         private readonly CashRepository _cash = new CashRepository();
@@ -233,7 +233,7 @@ namespace EsnafKasa.Forms
                 // vardiyanin kullanicisi).
                 long closerId = Session.CurrentUser?.Id ?? _shift.UserId;
                 _shifts.Close(_shift.Id, closerId, counted, _expectedCash, diff);
-                Closed = true;
+                ShiftClosed = true;
                 DialogResult = DialogResult.OK;
                 Close();
             }
