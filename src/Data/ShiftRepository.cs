@@ -151,7 +151,7 @@ LIMIT @n;";
             // 0:id,1:user_id,2:opened_at,3:open_cash,4:closed_at,5:counted_cash,6:expected_cash,7:diff,8:status,
             // 9:closed_by_user_id,10:total_sales,11:cash_sales,12:card_sales,13:split_sales,14:credit_sales,15:discount_total,
             // 16:opened_name,17:closed_name
-            var s = new Shift
+            return new Shift
             {
                 Id = Convert.ToInt64(r.GetValue(0)),
                 UserId = Convert.ToInt64(r.GetValue(1)),
@@ -172,7 +172,6 @@ LIMIT @n;";
                 OpenedByName = r.IsDBNull(16) ? "" : r.GetValue(16).ToString(),
                 ClosedByName = r.IsDBNull(17) ? "" : r.GetValue(17).ToString(),
             };
-            return s;
         }
 
         public Shift GetById(long id)

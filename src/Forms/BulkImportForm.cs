@@ -332,8 +332,7 @@ namespace EsnafKasa.Forms
                     {
                         var p = new Product { IsActive = true };
                         ApplyToProduct(p, d, isNew: true);
-                        long newId = _repo.Insert(p);
-                        p.Id = newId;
+                        p.Id = _repo.Insert(p);
                         existing.Add(p); // guard against duplicate new rows later in the same file
                         added++;
                     }

@@ -78,9 +78,8 @@ namespace EsnafKasa.Forms
             };
 
             decimal[] quicks = new decimal[] { 50m, 100m, 200m, 500m };
-            foreach (decimal q in quicks)
+            foreach (decimal amount in quicks)
             {
-                decimal amount = q;
                 Button btn = new Button
                 {
                     Text = Helpers.Money(amount),

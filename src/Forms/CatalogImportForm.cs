@@ -334,8 +334,7 @@ namespace EsnafKasa.Forms
             var selected = new List<OnlineProduct>();
             for (int i = 0; i < _grid.Rows.Count; i++)
             {
-                var chk = _grid.Rows[i].Cells["Sec"].Value;
-                bool on = (chk is bool) && (bool)chk;
+                bool on = _grid.Rows[i].Cells["Sec"].Value is bool chk && chk;
                 if (on && _grid.Rows[i].Tag is OnlineProduct item) selected.Add(item);
             }
             if (selected.Count == 0)

@@ -14,7 +14,7 @@ namespace EsnafKasa.Forms
         {
             using (var f = new ConfirmForm(title, message))
             {
-                var res = owner is Form ? f.ShowDialog(owner as Form) : f.ShowDialog();
+                var res = owner is Form ? f.ShowDialog(owner) : f.ShowDialog();
                 return res == DialogResult.Yes;
             }
         }

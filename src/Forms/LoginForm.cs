@@ -53,9 +53,8 @@ namespace EsnafKasa.Forms
                 list = new List<User>();
                 lblPrompt.Text = "Kullanıcılar okunamadı: " + ex.Message;
             }
-            foreach (var u in list)
+            foreach (var user in list)
             {
-                var user = u;
                 var b = new Button
                 {
                     Text = user.Ad + (user.IsAdmin ? "\n(Yönetici)" : "\n(Kasiyer)"),

@@ -305,9 +305,8 @@ namespace EsnafKasa.Forms
             List<Product> pinned;
             try { pinned = _products.GetPinned(); } catch { return; }
             bool images = AppSettings.Get("show_product_images", "1") == "1";
-            foreach (var p in pinned)
+            foreach (var prod in pinned)
             {
-                var prod = p;
                 var b = new Button
                 {
                     Width = 136, Height = 112, Margin = new Padding(4), Font = new Font("Segoe UI", 10.5F, FontStyle.Bold),
