@@ -31,7 +31,7 @@ namespace EsnafKasa
             VelopackApp.Build().Run();
 
             // TLS 1.2/1.3 zorunlu.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

@@ -28,7 +28,7 @@ VALUES (@u,@i,@d,@c);";
                         cmd.Parameters.AddWithValue("@u", u);
                         cmd.Parameters.AddWithValue("@i", islem ?? "");
                         cmd.Parameters.AddWithValue("@d", detay ?? "");
-                        cmd.Parameters.AddWithValue("@c", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        cmd.Parameters.AddWithValue("@c", DateTime.Now.ToString(Database.DateFormat));
                         cmd.ExecuteNonQuery();
                     }
                 }

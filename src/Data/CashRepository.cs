@@ -21,7 +21,7 @@ VALUES (@t,@a,@n,@c);";
                     cmd.Parameters.AddWithValue("@t", (int)type);
                     cmd.Parameters.AddWithValue("@a", amount);
                     cmd.Parameters.AddWithValue("@n", (object)note ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@c", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@c", DateTime.Now.ToString(Database.DateFormat));
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -38,8 +38,8 @@ VALUES (@t,@a,@n,@c);";
                     cmd.CommandText = @"
 SELECT COALESCE(SUM(CASE WHEN movement_type=0 THEN amount ELSE -amount END),0)
 FROM cash_movements WHERE created_at BETWEEN @lo AND @hi;";
-                    cmd.Parameters.AddWithValue("@lo", from.ToString("yyyy-MM-dd HH:mm:ss"));
-                    cmd.Parameters.AddWithValue("@hi", to.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@lo", from.ToString(Database.DateFormat));
+                    cmd.Parameters.AddWithValue("@hi", to.ToString(Database.DateFormat));
                     return Convert.ToDecimal(cmd.ExecuteScalar());
                 }
             }

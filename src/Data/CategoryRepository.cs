@@ -70,7 +70,7 @@ ORDER BY c.sort_order, c.name COLLATE NOCASE;";
                 {
                     cmd.CommandText = "INSERT INTO product_categories (name, sort_order, created_at) VALUES (@n, 0, @now);";
                     cmd.Parameters.AddWithValue("@n", name);
-                    cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@now", DateTime.Now.ToString(Database.DateFormat));
                     cmd.ExecuteNonQuery();
                 }
             }

@@ -18,7 +18,7 @@ INSERT INTO customers (ad, telefon, fiyat_seviyesi, risk_limiti, notlar, olustur
 VALUES (@ad,@tel,@lvl,@risk,@not,@created);
 SELECT last_insert_rowid();";
                     Bind(cmd, c);
-                    cmd.Parameters.AddWithValue("@created", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@created", DateTime.Now.ToString(Database.DateFormat));
                     return (long)cmd.ExecuteScalar();
                 }
             }
@@ -118,7 +118,7 @@ FROM customer_transactions WHERE customer_id=@id;";
         // tip: "borc" | "tahsilat". Geçersiz tip DB'ye gitmeden reddedilir.
         public long AddTransaction(long customerId, string tip, decimal tutar, long? saleId, string aciklama)
         {
-            if (tip != "borc" && tip != "tahsilat")
+            if (tip != CustomerTxnType.Borc && tip != CustomerTxnType.Tahsilat)
                 throw new ArgumentException("Gecersiz cari hareket tipi: " + tip, "tip");
             using (var con = Database.GetConnection())
             {
@@ -132,7 +132,7 @@ SELECT last_insert_rowid();";
                     cmd.Parameters.AddWithValue("@cid", customerId);
                     cmd.Parameters.AddWithValue("@tip", tip);
                     cmd.Parameters.AddWithValue("@tutar", tutar);
-                    cmd.Parameters.AddWithValue("@tarih", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@tarih", DateTime.Now.ToString(Database.DateFormat));
                     cmd.Parameters.AddWithValue("@sale", saleId.HasValue ? (object)saleId.Value : DBNull.Value);
                     cmd.Parameters.AddWithValue("@acik", string.IsNullOrEmpty(aciklama) ? (object)DBNull.Value : aciklama);
                     return (long)cmd.ExecuteScalar();

@@ -271,7 +271,7 @@ CREATE TABLE IF NOT EXISTS users (
                 }
                 if (n == 0)
                 {
-                    string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    string now = DateTime.Now.ToString(Database.DateFormat);
                     Exec(con, @"
 INSERT INTO users (ad, pin, rol, aktif, can_iade, can_iskonto, can_ayarlar, can_urun, created_at)
 VALUES ('Yönetici','1234','admin',1,1,1,1,1,'" + now + "');");

@@ -15,7 +15,7 @@ namespace EsnafKasa.Data
                 conn.Open();
                 using (var transaction = conn.BeginTransaction())
                 {
-                    var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    var now = DateTime.Now.ToString(Database.DateFormat);
                     var userId = sale.UserId ?? Session.CurrentUser?.Id;
                     var shiftId = sale.ShiftId ?? Session.CurrentShift?.Id;
 
@@ -335,7 +335,7 @@ GROUP BY si.product_id, si.name;";
                 {
                     try
                     {
-                        var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        var now = DateTime.Now.ToString(Database.DateFormat);
 
                         // Satışı doğrula: var mı / zaten iptal mi / iade fişi mi?
                         string saleNo;
@@ -503,7 +503,7 @@ WHERE id=@id;";
                 {
                     try
                     {
-                        var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        var now = DateTime.Now.ToString(Database.DateFormat);
 
                         // Toplamları hesapla (kaleme göre KDV oranı — bedelden KDV ayrıştırması).
                         decimal subtotal = 0, taxTotal = 0, totalAbs = 0;

@@ -51,7 +51,7 @@ INSERT INTO shifts (user_id, opened_at, open_cash, status)
 VALUES (@u,@o,@c,'acik');
 SELECT last_insert_rowid();";
                     cmd.Parameters.AddWithValue("@u", userId);
-                    cmd.Parameters.AddWithValue("@o", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@o", DateTime.Now.ToString(Database.DateFormat));
                     cmd.Parameters.AddWithValue("@c", openCash);
                     return (long)cmd.ExecuteScalar();
                 }
@@ -99,7 +99,7 @@ UPDATE shifts
 SET closed_at=@cl, closed_by_user_id=@cby, counted_cash=@cc, expected_cash=@ec, diff=@d, status='kapali',
     total_sales=@ts, cash_sales=@csh, card_sales=@crd, split_sales=@spl, credit_sales=@crn, discount_total=@dsc
 WHERE id=@id;";
-                    cmd.Parameters.AddWithValue("@cl", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@cl", DateTime.Now.ToString(Database.DateFormat));
                     cmd.Parameters.AddWithValue("@cby", closedByUserId);
                     cmd.Parameters.AddWithValue("@cc", countedCash);
                     cmd.Parameters.AddWithValue("@ec", expectedCash);

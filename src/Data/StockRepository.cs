@@ -25,7 +25,7 @@ namespace EsnafKasa.Data
                 con.Open();
                 using (var tx = con.BeginTransaction())
                 {
-                    string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    string now = DateTime.Now.ToString(Database.DateFormat);
                     // 1) products.stock guncelle
                     using (var cmd = con.CreateCommand())
                     {
@@ -50,7 +50,7 @@ namespace EsnafKasa.Data
                 con.Open();
                 using (var tx = con.BeginTransaction())
                 {
-                    string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    string now = DateTime.Now.ToString(Database.DateFormat);
                     decimal oldStock;
                     using (var cmd = con.CreateCommand())
                     {
@@ -109,7 +109,7 @@ VALUES (@id,@type,@q,@note,@created);";
                             {
                                 Name = r.GetString(0),
                                 Stock = Convert.ToDecimal(r.GetValue(1)),
-                                Unit = Convert.ToInt32(r.GetValue(2)) == 1 ? "kg" : "adet"
+                                Unit = (UnitType)Convert.ToInt32(r.GetValue(2)) == UnitType.Weight ? "kg" : "adet"
                             });
                 }
             }

@@ -121,7 +121,7 @@ INSERT INTO users (ad, pin, rol, aktif, can_iade, can_iskonto, can_ayarlar, can_
 VALUES (@ad,@pin,@rol,@aktif,@iade,@isk,@ayar,@urun,@iptal,@created);
 SELECT last_insert_rowid();";
                     Bind(cmd, u);
-                    cmd.Parameters.AddWithValue("@created", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    cmd.Parameters.AddWithValue("@created", DateTime.Now.ToString(Database.DateFormat));
                     return (long)cmd.ExecuteScalar();
                 }
             }
@@ -228,7 +228,7 @@ WHERE id=@id;";
 INSERT INTO users (ad, pin, rol, aktif, can_iade, can_iskonto, can_ayarlar, can_urun, can_iptal, created_at)
 VALUES ('Yönetici',@pin,'admin',1,1,1,1,1,1,@created);";
                         cmd.Parameters.AddWithValue("@pin", PinHasher.Hash("1234"));
-                        cmd.Parameters.AddWithValue("@created", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        cmd.Parameters.AddWithValue("@created", DateTime.Now.ToString(Database.DateFormat));
                         cmd.ExecuteNonQuery();
                     }
                 }

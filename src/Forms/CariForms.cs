@@ -330,7 +330,7 @@ namespace EsnafKasa.Forms
 
                 string payMethod = cmbPayMethod.SelectedItem != null ? cmbPayMethod.SelectedItem.ToString() : "Nakit";
                 // Seçilen ödeme şekli kısa etiket olarak açıklamaya yazılır.
-                try { _repo.AddTransaction(_selected.Id, "tahsilat", amount, null, "Tahsilat (" + payMethod + ")"); }
+                try { _repo.AddTransaction(_selected.Id, CustomerTxnType.Tahsilat, amount, null, "Tahsilat (" + payMethod + ")"); }
                 catch (Exception ex)
                 {
                     ThemedBox.Show(this, "Tahsilat kaydedilemedi:\n" + ex.Message, "Tahsilat");

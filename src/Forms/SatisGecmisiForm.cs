@@ -403,7 +403,7 @@ namespace EsnafKasa.Forms
                 try { cid = _customers.FindCustomerIdBySale(_selected.Id); } catch { cid = null; }
                 if (cid != null)
                 {
-                    try { _customers.AddTransaction(cid.Value, "tahsilat", cariIade, _selected.Id, "İade (Satış #" + _selected.SaleNo + ")"); }
+                    try { _customers.AddTransaction(cid.Value, CustomerTxnType.Tahsilat, cariIade, _selected.Id, "İade (Satış #" + _selected.SaleNo + ")"); }
                     catch (Exception exAcct)
                     {
                         ThemedBox.Show(this, "DİKKAT: İade kaydedildi ancak cari ALACAK yazılamadı.\nLütfen cari ekranından elle tahsilat girin.\n\n" + exAcct.Message,
@@ -545,7 +545,7 @@ namespace EsnafKasa.Forms
                 if (cid == null) { try { cid = _customers.FindCustomerIdBySale(sale.Id); } catch { cid = null; } }
                 if (cid != null)
                 {
-                    try { _customers.AddTransaction(cid.Value, "tahsilat", Math.Round(cariBorc, 2), sale.Id, "Satış iptal (#" + sale.SaleNo + ")"); }
+                    try { _customers.AddTransaction(cid.Value, CustomerTxnType.Tahsilat, Math.Round(cariBorc, 2), sale.Id, "Satış iptal (#" + sale.SaleNo + ")"); }
                     catch (Exception exAcct)
                     {
                         ThemedBox.Show(this, "DİKKAT: Satış iptal edildi ancak cari borç GERİ ALINAMADI.\nLütfen cari ekranından elle tahsilat girin.\n\n" + exAcct.Message,

@@ -105,7 +105,7 @@ namespace EsnafKasa.Forms
             };
 
             var pad = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 4, Padding = new Padding(20, 6, 20, 0) };
-            for (int i = 0; i < 3; i++) pad.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.333332f));
+            for (int i = 0; i < 3; i++) pad.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.333F));
             for (int i = 0; i < 4; i++) pad.RowStyles.Add(new RowStyle(SizeType.Percent, 25f));
 
             Func<string, Color, Color, Button> kb = (t, back, fore) =>
@@ -212,7 +212,7 @@ namespace EsnafKasa.Forms
             var counted = Helpers.ParseDecimal(_text);
             var diff = counted - _expectedCash;
             if (diff == 0) { _lblDiff.Text = "Fark: " + Helpers.Money(0) + "  (tam)"; _lblDiff.ForeColor = Theme.PayCash; }
-            else if (diff < 0) { _lblDiff.Text = "Fark: " + Helpers.Money(diff) + "  (eksik)"; _lblDiff.ForeColor = Color.FromArgb(211, 47, 47); }
+            else if (diff < 0) { _lblDiff.Text = "Fark: " + Helpers.Money(diff) + "  (eksik)"; _lblDiff.ForeColor = Theme.Danger; }
             else { _lblDiff.Text = "Fark: +" + Helpers.Money(diff) + "  (fazla)"; _lblDiff.ForeColor = Theme.PayCard; }
         }
 
